@@ -261,6 +261,9 @@ public class MirrorEngine
                 FileOptions.Asynchronous | FileOptions.WriteThrough);
 
             await sourceStream.CopyToAsync(destStream);
+            // The destination is closed before it is verified, since FileShare.None keeps every
+            // other reader out while it is open.
+            await destStream.DisposeAsync();
 
             // Calculate hash for verification
             operation.Hash = await HashService.ComputeFileHashAsync(operation.SourcePath);
@@ -454,6 +457,10 @@ public class MirrorEngine
         else
         {
             operation.Status = SyncOperationStatus.Failed;
+            if (operation.Id > 0)
+            {
+                _database.RemovePendingOperation(operation.Id);
+            }
             Error?.Invoke(this, $"Operation failed after {MaxRetries} attempts: {operation.SourcePath}");
             Log.Error("Operation permanently failed: {FilePath} - {Error}",
                 operation.SourcePath, operation.ErrorMessage);
