@@ -15,6 +15,15 @@ public sealed class TestFolder : IDisposable
         return path;
     }
 
+    /// <summary>
+    /// True once the engine has finished copying: it sets the source's write time last. Nothing
+    /// is read, since a reader's lock would make a copy running at that moment fail.
+    /// </summary>
+    public static bool Mirrored(string source, string destination) =>
+        File.Exists(destination)
+        && File.GetLastWriteTimeUtc(destination) == File.GetLastWriteTimeUtc(source)
+        && new FileInfo(destination).Length == new FileInfo(source).Length;
+
     public static async Task<bool> WaitUntil(Func<bool> condition, int seconds = 15)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);

@@ -5,7 +5,7 @@ using Mirah.Core.Models;
 namespace Mirah.Core.Data;
 
 /// <summary>
-/// The program's SQLite database: sync history and the retry queue. Every call takes a lock, so
+/// The program's SQLite database: mirror pairs, sync history and the retry queue. Every call takes a lock, so
 /// operations running at once on several threads can share one instance.
 /// </summary>
 public class MirahDbContext
@@ -39,7 +39,65 @@ public class MirahDbContext
                 old_path TEXT,
                 retry_count INTEGER NOT NULL,
                 error_message TEXT);
+            CREATE TABLE IF NOT EXISTS mirror_pairs (
+                id INTEGER PRIMARY KEY AUTOINCREMENT,
+                source_path TEXT NOT NULL,
+                destination_path TEXT NOT NULL,
+                git_auto_sync INTEGER NOT NULL);
             """);
+    }
+
+    /// <summary>
+    /// Reads the stored mirror pairs in the order they were added.
+    /// </summary>
+    public List<MirrorPair> GetPairs()
+    {
+        return Query("SELECT id, source_path, destination_path, git_auto_sync FROM mirror_pairs ORDER BY id",
+            reader => new MirrorPair
+            {
+                Id = reader.GetInt32(0),
+                SourcePath = reader.GetString(1),
+                DestinationPath = reader.GetString(2),
+                GitAutoSync = reader.GetBoolean(3)
+            });
+    }
+
+    /// <summary>
+    /// Stores a new mirror pair and gives it its id.
+    /// </summary>
+    /// <param name="pair">The pair.</param>
+    public void AddPair(MirrorPair pair)
+    {
+        pair.Id = Query("""
+            INSERT INTO mirror_pairs (source_path, destination_path, git_auto_sync)
+            VALUES ($source, $destination, $git) RETURNING id
+            """,
+            reader => reader.GetInt32(0),
+            ("$source", pair.SourcePath),
+            ("$destination", pair.DestinationPath),
+            ("$git", pair.GitAutoSync))[0];
+    }
+
+    /// <summary>
+    /// Saves a stored mirror pair.
+    /// </summary>
+    /// <param name="pair">The pair.</param>
+    public void UpdatePair(MirrorPair pair)
+    {
+        Execute("UPDATE mirror_pairs SET source_path = $source, destination_path = $destination, git_auto_sync = $git WHERE id = $id",
+            ("$source", pair.SourcePath),
+            ("$destination", pair.DestinationPath),
+            ("$git", pair.GitAutoSync),
+            ("$id", pair.Id));
+    }
+
+    /// <summary>
+    /// Deletes a stored mirror pair.
+    /// </summary>
+    /// <param name="id">The pair id.</param>
+    public void RemovePair(int id)
+    {
+        Execute("DELETE FROM mirror_pairs WHERE id = $id", ("$id", id));
     }
 
     /// <summary>
@@ -104,7 +162,7 @@ public class MirahDbContext
             return;
         }
 
-        var ids = Query("""
+        operation.Id = Query("""
             INSERT INTO pending_operations (operation_type, source_path, destination_path, old_path, retry_count, error_message)
             VALUES ($type, $source, $destination, $old, $retries, $error) RETURNING id
             """,
@@ -114,8 +172,7 @@ public class MirahDbContext
             ("$destination", operation.DestinationPath),
             ("$old", operation.OldPath),
             ("$retries", operation.RetryCount),
-            ("$error", operation.ErrorMessage));
-        operation.Id = ids[0];
+            ("$error", operation.ErrorMessage))[0];
     }
 
     /// <summary>
