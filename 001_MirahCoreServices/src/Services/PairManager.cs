@@ -14,6 +14,7 @@ public class PairManager
     private static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(30);
 
     private readonly MirahDbContext _database;
+    private readonly GitAutoPushService _gitAutoPush = new();
     private readonly List<MirrorPair> _pairs;
     private readonly Dictionary<int, PairRun> _runs = new();
     private readonly object _lock = new();
@@ -131,6 +132,14 @@ public class PairManager
         {
             var engine = new MirrorEngine(_database, new SkipRulesEngine(), new TrashManager());
             engine.Configure(pair.SourcePath, pair.DestinationPath);
+            // The flag is read for each file, so turning Git on or off applies at once.
+            engine.FileSynced += (_, path) =>
+            {
+                if (pair.GitAutoSync)
+                {
+                    _ = _gitAutoPush.CommitAndPushAsync(path);
+                }
+            };
             var progress = new ProgressReporter(p => MirroringProgress?.Invoke(this, new MirroringProgressEventArgs(pair, p)));
             await Task.Run(() => engine.PerformInitialSyncAsync(progress, run.Cancellation.Token, run.Control));
             run.StartWatching(engine, RetryInterval);
