@@ -49,6 +49,7 @@ namespace Mirah.App.Views
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
             MirroringProgressList.ItemsSource = _progressItems;
+            System.Windows.Data.BindingOperations.EnableCollectionSynchronization(_progressItems, _progressByPair);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)

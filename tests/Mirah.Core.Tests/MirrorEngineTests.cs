@@ -225,7 +225,7 @@ public sealed class MirrorEngineTests : IDisposable
         Assert.False(Directory.Exists(Dest("empty")));
         Assert.Equal("g", File.ReadAllText(Dest(".mirah-trash/Orphaned/gone.txt")));
         Assert.True(Directory.Exists(Dest(".mirah-trash/Orphaned/empty")));
-        Assert.Empty(_engine.FindOrphanedFiles().Where(o => o.RelativePath != "kept.txt"));
+        Assert.DoesNotContain(_engine.FindOrphanedFiles(), o => o.RelativePath != "kept.txt");
     }
 
     private sealed class SynchronousProgress(Action<InitialSyncProgress> report) : IProgress<InitialSyncProgress>
