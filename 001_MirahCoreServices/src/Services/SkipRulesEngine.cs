@@ -12,7 +12,7 @@ namespace Mirah.Core.Services;
 public class SkipRulesEngine
 {
     /// <summary>The name of the rule file at the source root.</summary>
-    public const string RulesFileName = ".mirahignore";
+    private const string RulesFileName = ".mirahignore";
 
     private readonly ConcurrentDictionary<string, (DateTime WrittenAt, List<SkipRule> Rules)> _rulesByRoot = new();
 

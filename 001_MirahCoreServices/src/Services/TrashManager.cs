@@ -10,7 +10,7 @@ namespace Mirah.Core.Services;
 public class TrashManager
 {
     /// <summary>The name of the trash folder at the destination root.</summary>
-    public const string TrashFolderName = ".mirah-trash";
+    private const string TrashFolderName = ".mirah-trash";
 
     private string _destinationRoot = string.Empty;
     private string _trashRoot = string.Empty;
