@@ -177,11 +177,7 @@ public class PairManager
     /// <param name="id">The pair id.</param>
     public void StopPair(int id)
     {
-        PairRun? run;
-        lock (_lock)
-        {
-            _runs.TryGetValue(id, out run);
-        }
+        var run = GetRun(id);
         if (run != null)
         {
             StopRun(id, run);
