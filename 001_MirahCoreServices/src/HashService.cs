@@ -85,7 +85,7 @@ public static class HashService
     /// <param name="filePath">The path to the file.</param>
     /// <param name="expectedHash">The expected SHA-256 hash.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>True if the hash matches, false otherwise.</returns>
+    /// <returns>True if the hash matches, false otherwise; a cancellation is thrown, not returned.</returns>
     public static async Task<bool> VerifyFileHashAsync(
         string filePath,
         string expectedHash,
@@ -98,7 +98,7 @@ public static class HashService
             // lower-case hex produced by ComputeFileHashAsync.
             return string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase);
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
@@ -111,7 +111,7 @@ public static class HashService
     /// <param name="file1">Path to first file.</param>
     /// <param name="file2">Path to second file.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>True if files are identical, false otherwise.</returns>
+    /// <returns>True if files are identical, false otherwise; a cancellation is thrown, not returned.</returns>
     public static async Task<bool> FilesAreIdenticalAsync(
         string file1,
         string file2,
@@ -145,7 +145,7 @@ public static class HashService
 
             return string.Equals(hash1, hash2, StringComparison.OrdinalIgnoreCase);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Log.Warning(ex, "Failed to compare files {File1} and {File2}", file1, file2);
             return false;
