@@ -202,14 +202,18 @@ namespace Mirah.App.Views
 
             await Dispatcher.BeginInvoke(() =>
             {
-                // This skips the item if it is no longer in the list, so a repeated completion for
-                // the same card does not try to remove it twice.
-                if (_progressItems.Contains(item))
+                lock (_progressByPair)
                 {
-                    _progressItems.Remove(item);
-                    // Also drops the pair id, so a later start for that pair builds a fresh card.
-                    _progressByPair.Remove(item.PairId);
-                    UpdateProgressPanel();
+                    // This skips the item if it is no longer in the list, so a repeated completion
+                    // for the same card does not try to remove it twice, and if its pair started
+                    // again meanwhile, so the card of the new run stays.
+                    if (_progressItems.Contains(item) && item.StatusBadge is "Completed" or "Failed" or "Canceled")
+                    {
+                        _progressItems.Remove(item);
+                        // Also drops the pair id, so a later start for that pair builds a fresh card.
+                        _progressByPair.Remove(item.PairId);
+                        UpdateProgressPanel();
+                    }
                 }
             });
         }
@@ -802,7 +806,11 @@ namespace Mirah.App.Views
             {
                 // Only the first card in display order is canceled, which is the one that appeared
                 // earliest among those still shown.
-                var pairId = _progressItems.First().PairId;
+                int pairId;
+                lock (_progressByPair)
+                {
+                    pairId = _progressItems.First().PairId;
+                }
                 Log.Warning("Cancel current mirroring requested for pair {PairId}", pairId);
                 App.PairManager?.CancelStart(pairId);
             }
@@ -828,7 +836,12 @@ namespace Mirah.App.Views
             if (sender is Button btn && btn.Tag is int pairId)
             {
                 // Check if we're currently paused by looking at progress items
-                if (_progressByPair.TryGetValue(pairId, out var item))
+                MirroringProgressItem? item;
+                lock (_progressByPair)
+                {
+                    _progressByPair.TryGetValue(pairId, out item);
+                }
+                if (item != null)
                 {
                     if (item.IsPaused)
                     {
