@@ -7,9 +7,6 @@ public class MirroringStartControl
 {
     private readonly ManualResetEventSlim _running = new(true);
 
-    /// <summary>Gets whether the sync is paused.</summary>
-    public bool IsPaused => !_running.IsSet;
-
     /// <summary>Pauses the sync at its next check.</summary>
     public void Pause() => _running.Reset();
 
