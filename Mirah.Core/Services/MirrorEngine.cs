@@ -267,8 +267,8 @@ public class MirrorEngine
 
             // Calculate hash for verification
             operation.Hash = await HashService.ComputeFileHashAsync(operation.SourcePath);
-            var destHash = await HashService.VerifyFileHashAsync(operation.DestinationPath, operation.Hash!);
-            if (!destHash)
+            var destHashMatches = await HashService.VerifyFileHashAsync(operation.DestinationPath, operation.Hash);
+            if (!destHashMatches)
             {
                 operation.ErrorMessage = "Hash verification failed";
                 // A copy that fails verification is removed so that no mismatched file stays in
@@ -394,7 +394,7 @@ public class MirrorEngine
                 return Task.FromResult(false);
             }
 
-            var destOldPath = GetDestinationPath(operation.OldPath!);
+            var destOldPath = GetDestinationPath(operation.OldPath);
             var destNewPath = GetDestinationPath(operation.SourcePath);
 
             // When the old file was never mirrored, the rename turns into a copy of the new source
