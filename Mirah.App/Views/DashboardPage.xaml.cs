@@ -392,7 +392,7 @@ namespace Mirah.App.Views
                 };
                 var gitIndicatorText = new TextBlock
                 {
-                    Text = $"Git Auto-Push",
+                    Text = "Git Auto-Push",
                     FontSize = 10,
                     Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#A78BFA"))
                 };
@@ -498,13 +498,13 @@ namespace Mirah.App.Views
             if (fileName.Length >= maxLength - 3)
                 return "..." + fileName.Substring(fileName.Length - (maxLength - 3));
 
-            // Otherwise, for maxLength 35 and a last segment "Report" (6 characters), all is 35 -
-            // 6 - 4 = 25. The directory is cut to its first 25 characters, and 25 + 4 + 6 gives 35
-            // characters.
-            var all = maxLength - fileName.Length - 4; // 4 for "...\"
+            // Otherwise, for maxLength 35 and a last segment "Report" (6 characters), maxDirLength is
+            // 35 - 6 - 4 = 25. The directory is cut to its first 25 characters, and 25 + 4 + 6 gives
+            // 35 characters.
+            var maxDirLength = maxLength - fileName.Length - 4; // 4 for "...\"
             var dir = Path.GetDirectoryName(path) ?? "";
-            if (dir.Length > all)
-                dir = dir.Substring(0, all);
+            if (dir.Length > maxDirLength)
+                dir = dir.Substring(0, maxDirLength);
             return dir + "...\\" + fileName;
         }
 
